@@ -255,9 +255,9 @@ public class user : MonoBehaviour
                             }
                             else if (taskInner.IsCompleted)
                             {
-                                // The count is read as a long. The next scene opens only after
-                                // this read completes.
-                                currentSession = (long)taskInner.Result.Value;
+                                // The count is read as a long, a missing count as 0. The next
+                                // scene opens only after this read completes.
+                                currentSession = (long)(taskInner.Result.Value ?? 0L);
                                 Debug.Log("log in, old session: " + currentSession);
 
                                 m_sceneIndex = 1;
