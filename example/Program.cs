@@ -104,10 +104,9 @@ public static class Program
             Vector3 p = g.transform.position, f = g.transform.forward;
             double yaw = (Math.Atan2(f.x, f.z) * 180 / Math.PI + 360) % 360;
             Color? color = g.GetComponent<SpriteRenderer>()?.color ?? g.GetComponent<Renderer>()?.material.color;
-            string name = new[] { "red", "green", "white" }.FirstOrDefault(n => color.Equals(
-                n == "red" ? Color.red : n == "green" ? Color.green : Color.white));
+            string name = color.Equals(Color.red) ? " red" : color.Equals(Color.green) ? " green" : color.Equals(Color.white) ? " white" : "";
             s.Append(string.Format(CultureInfo.InvariantCulture, "{0}: {1:0.##} {2:0.##} {3:0.##} {4:0.#}{5}\n",
-                g.name, p.x, p.y, p.z, yaw, name == null ? "" : " " + name));
+                g.name, p.x, p.y, p.z, yaw, name));
         }
         return s.ToString();
     }

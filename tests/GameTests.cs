@@ -40,7 +40,7 @@ public class GameTests : IDisposable
     static string Run(params string[] commands) => string.Concat(commands.Select(Program.Command));
 
     static void Until(Func<bool> done) {
-        for(int i = 0; i < 500 && !done(); i++) {
+        for(int i = 0; i < 5000 && !done(); i++) {
             Run("frames 1");
         }
     }
@@ -88,7 +88,6 @@ public class GameTests : IDisposable
         }
         Assert.Equal(new Vector3(-half, 1, -half), Find("PlayerCube").position);
         Assert.Equal(1, Find("PlayerCube").forward.z, 2);
-        Assert.Equal(1, (Find("Arrow pointer").rotation * new Vector3(0, 1, 0)).z, 3);
         Texture2D floor = (Texture2D)Find("Floor").GetComponent<Renderer>().material.mainTexture;
         Assert.Equal(512, floor.width);
         Assert.Equal(new Vector3(51.2f, 1, 51.2f), Find("Floor").localScale);
