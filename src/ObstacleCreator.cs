@@ -44,7 +44,7 @@ public class ObstacleCreator : MonoBehaviour
         float height = 1.5f;
         if(difficulty >= 1) {
             // amount counts lanes on all four sides; with box z from -246 to 246, 492*4/18 gives
-            // 109, so each side gets 109/4 = 27 lanes.
+            // 109, so each side gets 109/4 = 27 lanes, the half-gap sides one fewer.
             int amount = (int)(ObstacleBase.BoxMax.z - ObstacleBase.BoxMin.z) * 4 / ((int)step);
             List<ObstacleBase> obstaclesList = new List<ObstacleBase>();
             for(int i = 0; i < amount/4; i++) {
@@ -57,9 +57,9 @@ public class ObstacleCreator : MonoBehaviour
                 baseSpeed);
                 obstaclesList.Add(obst);
             }
-            for(int i = 0; i < amount/4; i++) {
+            for(int i = 0; i < amount/4 - 1; i++) {
                 // Lanes from the opposite side move half a gap over, so opposing obstacles run
-                // between each other; the last one sits past the box edge.
+                // between each other; the last gap has none, as its lane would lie past the box.
                 float zVal = ObstacleBase.BoxMin.z + ((ObstacleBase.BoxMax.z - ObstacleBase.BoxMin.z)*(i+0.5f)/(amount/4f-1));
                 Vector3 direction = new Vector3(-1, 0, 0);
                 Vector3 start = new Vector3(xMax, height, zVal);
@@ -67,7 +67,7 @@ public class ObstacleCreator : MonoBehaviour
                 baseSpeed);
                 obstaclesList.Add(obst);
             }
-            for(int i = 0; i < amount/4; i++) {
+            for(int i = 0; i < amount/4 - 1; i++) {
                 float xVal = ObstacleBase.BoxMin.x + ((ObstacleBase.BoxMax.x - ObstacleBase.BoxMin.x)*(i+ 0.5f)/(amount/4f-1));
                 Vector3 direction = new Vector3(0,0,-1);
                 Vector3 start = new Vector3(xVal, height, zMax);

@@ -219,7 +219,9 @@ public class trackingSystem : MonoBehaviour
                 gxVal = (-1*m_tex.GetPixel(i-1, j).r + m_tex.GetPixel(i+1, j).r)/(3);
                 gyVal = (-1*m_tex.GetPixel(i, j-1).r + m_tex.GetPixel(i, j+1).r)/(3);
                 m_gradientVal = Mathf.Sqrt(gxVal*gxVal + gyVal*gyVal);
-                m_gradData[i, j] = m_gradientVal;
+                // Stored crossed, as the checkpoints put picture x on world z and picture y on
+                // world x.
+                m_gradData[j, i] = m_gradientVal;
             }
         }
 
@@ -382,17 +384,19 @@ public class trackingSystem : MonoBehaviour
     }
 
     IEnumerator WaitUntilResoved(WWW request) {
-        float currentTime = Time.time;
+        // Real time, as Time.time stands still while Start waits here for up to a second.
+        float currentTime = Time.realtimeSinceStartup;
 		while(!request.isDone) {
             // When the request passes 1 second, online checkpoints are turned off and the wait
             // yields a frame at a time.
-            if (Time.time > currentTime + 1f) {
+            if (Time.realtimeSinceStartup > currentTime + 1f) {
                 useOnlineCheckpoints = false;
                 yield return null;
             }
 		}
         jsonTest = JsonUtility.FromJson<JsonInfo>(request.text);
         yield return request;
+        request.Dispose();
 	}
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -108,7 +109,7 @@ public class user : MonoBehaviour
         m_storageReference.GetBytesAsync(1024 * 256).ContinueWith(task => {
             if (task.IsFaulted || task.IsCanceled)
             {
-                Debug.Log(task.Exception.ToString());
+                Debug.Log(task.Exception?.ToString());
                 m_sceneIndex = 0;
                 m_screenChange = true;
             }
@@ -138,6 +139,12 @@ public class user : MonoBehaviour
         // Any signed-in user is signed out, so entering to the next scene always goes through the
         // button's sign-in.
         auth.SignOut();
+    }
+    void OnDestroy()
+    {
+        // The handler leaves the static auth objects with this component.
+        if (auth != null) auth.StateChanged -= AuthStateChanged;
+        if (otherAuth != null) otherAuth.StateChanged -= AuthStateChanged;
     }
     void AuthStateChanged(object sender, System.EventArgs eventArgs)
     {
@@ -186,9 +193,10 @@ public class user : MonoBehaviour
             }
             // The sign-up callback runs later, so at this point the flag reflects only the
             // empty-field check.
+            Task signUp = Task.CompletedTask;
             if (!m_signUpFailed)
             {
-                auth.CreateUserWithEmailAndPasswordAsync(m_mail, m_password).ContinueWith(
+                signUp = auth.CreateUserWithEmailAndPasswordAsync(m_mail, m_password).ContinueWith(
                     task => {
                         if (task.IsCanceled)
                         {
@@ -226,10 +234,10 @@ public class user : MonoBehaviour
                     });
             }
 
-            //SignIn
+            //SignIn, once sign-up has finished, so that a new account exists by then
             if (!m_signUpFailed)
             {
-                auth.SignInWithEmailAndPasswordAsync(m_mail, m_password).ContinueWith(
+                signUp.ContinueWith(signedUp => auth.SignInWithEmailAndPasswordAsync(m_mail, m_password)).Unwrap().ContinueWith(
                     task => {
                         if (task.IsCanceled)
                         {
@@ -252,6 +260,8 @@ public class user : MonoBehaviour
                             if (taskInner.IsFaulted)
                             {
                                 Debug.Log("Error");
+                                m_sceneIndex = 0;
+                                m_screenChange = true;
                             }
                             else if (taskInner.IsCompleted)
                             {

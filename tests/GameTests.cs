@@ -3,6 +3,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Firebase.Auth;
@@ -154,6 +156,15 @@ public class GameTests : IDisposable
         SignUp();
         Play(0);
         AssertLevel(60);
+
+        // A checkpoint reply that takes over a second leaves the level on the bundled ones.
+        TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        user.jsonURL = new Uri("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
+        Program.Start(1);
+        Play(0);
+        silent.Stop();
+        AssertLevel(40);
     }
 
     [Fact]
@@ -210,12 +221,12 @@ public class GameTests : IDisposable
 
     [Fact]
     public void NewCellsScoreOnceAndAreSaved() {
-        // Black with white from column 400: cells 399 and 400 lie on the edge.
+        // Black with white from column 400: picture x 399 and 400, world z 143 and 144, lie on the edge.
         File.Copy(Path.Combine(AppContext.BaseDirectory, "edge.png"), Path.Combine(picture, "image.png"), true);
         SignUp();
         Play(0);
-        foreach(float x in new[] { 144f, 150f, 144f }) {
-            Find("PlayerCube").position = new Vector3(x, 1, 10);
+        foreach(float z in new[] { 144f, 150f, 144f }) {
+            Find("PlayerCube").position = new Vector3(10, 1, z);
             Run("frames 1");
         }
         Assert.Equal(2, FindAll("sprite").Length);
@@ -223,16 +234,16 @@ public class GameTests : IDisposable
         Finish();
         Assert.Contains("ScoreLocal: 33\n", Run("show"));
         JsonNode data = Sessions()["session1"]["data"];
-        Assert.Equal("400 266", (string)data["Pos0"]);
-        Assert.Equal("406 266", (string)data["Pos1"]);
+        Assert.Equal("266 400", (string)data["Pos0"]);
+        Assert.Equal("266 406", (string)data["Pos1"]);
         Assert.Equal(10, data.AsObject().Count);
     }
 
     [Theory]
     [InlineData(0, 0, 0, 0)]
-    [InlineData(1, 108, 15, 0)]
-    [InlineData(2, 108, 22, 10)]
-    [InlineData(3, 108, 22, 15)]
+    [InlineData(1, 106, 15, 0)]
+    [InlineData(2, 106, 22, 10)]
+    [InlineData(3, 106, 22, 15)]
     public void ObstaclesFollowDifficulty(int difficulty, int sweepers, float sweeperSpeed, float followerSpeed) {
         Program.Start(1);
         Play(difficulty);

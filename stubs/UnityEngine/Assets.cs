@@ -113,6 +113,11 @@ namespace UnityEngine
 
         public bool isDone => done;
         public string text => result;
+
+        /// <summary>
+        /// Nothing native is held here.
+        /// </summary>
+        public void Dispose() { }
     }
 }
 

@@ -22,10 +22,12 @@ namespace UnityEngine
         static int frameCount;
 
         /// <summary>
-        /// Destroys every object of the scene and has the host's builder lay out scene i.
+        /// Destroys every object of the scene, calling OnDestroy, and has the host's builder lay
+        /// out scene i.
         /// </summary>
         public static void Load(int scene) {
             foreach(GameObject g in objects) {
+                g.components.OfType<MonoBehaviour>().ToList().ForEach(b => Call(b, "OnDestroy"));
                 g.dead = true;
             }
             objects.Clear();
@@ -151,6 +153,8 @@ namespace UnityEngine
         public static float timeScale = 1;
         public static float deltaTime => timeScale / 60;
         public static float time { get; internal set; }
+        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
     }
 
     public static class Input
