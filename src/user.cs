@@ -200,7 +200,7 @@ public class user : MonoBehaviour
                     task => {
                         if (task.IsCanceled)
                         {
-                            Debug.LogError("CreateUserWithm_mailAndm_passwordAsync was canceled.");
+                            Debug.LogError("CreateUserWithEmailAndPasswordAsync was canceled.");
                             return;
                         }
                         if (task.IsFaulted)
@@ -217,7 +217,7 @@ public class user : MonoBehaviour
                                     // account can still sign in below.
                                     if (((Firebase.Auth.AuthError)firebaseEx.ErrorCode).ToString() != "EmailAlreadyInUse")
                                     {
-                                        Debug.Log("Sign up failed. Maybe try better m_password");
+                                        Debug.Log("Sign up failed. Maybe try better password");
                                         m_sceneIndex = 0;
                                         m_signUpFailed = true;
                                         m_screenChange = true;
@@ -241,7 +241,7 @@ public class user : MonoBehaviour
                     task => {
                         if (task.IsCanceled)
                         {
-                            Debug.LogError("SignInWithm_mailAndm_passwordAsync was canceled.");
+                            Debug.LogError("SignInWithEmailAndPasswordAsync was canceled.");
                             return;
                         }
                         if (task.IsFaulted)
