@@ -12,13 +12,13 @@ public class StraightObstacle : ObstacleBase
     }
 
     public override void Update(float delta) {
-        Vector3 delta3 = realObject.transform.position + new Vector3(direction.x, direction.y, direction.z) * speed * delta;
+        Vector3 next = realObject.transform.position + new Vector3(direction.x, direction.y, direction.z) * speed * delta;
         // Once the next step would leave the box the obstacle jumps back to its start, so each one
         // sweeps the same lane over and over.
-        if(delta3.x < BoxMin.x || delta3.x > BoxMax.x ||
-            delta3.y < BoxMin.y || delta3.y > BoxMax.y ||
-            delta3.z < BoxMin.z || delta3.z > BoxMax.z ) 
-                delta3 = start;
-        realObject.transform.position = delta3;
+        if(next.x < BoxMin.x || next.x > BoxMax.x ||
+            next.y < BoxMin.y || next.y > BoxMax.y ||
+            next.z < BoxMin.z || next.z > BoxMax.z ) 
+                next = start;
+        realObject.transform.position = next;
     }
 }

@@ -61,8 +61,8 @@ public class loadScript : MonoBehaviour
         SetButtonScreenChange();
     }
 
-    public void SetDifficulty(int x) {
-        diff = x;
-        Difficulty = x;
+    public void SetDifficulty(int difficulty) {
+        diff = difficulty;
+        Difficulty = difficulty;
     }
 }

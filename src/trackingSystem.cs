@@ -40,7 +40,7 @@ public class trackingSystem : MonoBehaviour
 
     bool useOnlineCheckpoints = true;
 
-    public static JsonInfo jsonTest;
+    public static JsonInfo checkpointsJson;
 
     long currentScore;
 
@@ -101,7 +101,7 @@ public class trackingSystem : MonoBehaviour
         // Online checkpoints need a logged-in user and a JSON reply; otherwise the local
         // Pictures/0_line resource is read, one x;y pair per line.
         if(useOnlineCheckpoints && user.auth != null && user.auth.CurrentUser != null) {
-            string[] snaps = {jsonTest.ckpt_0, jsonTest.ckpt_1, jsonTest.ckpt_2, jsonTest.ckpt_3, jsonTest.ckpt_4, jsonTest.ckpt_5, jsonTest.ckpt_6, jsonTest.ckpt_7};
+            string[] snaps = {checkpointsJson.ckpt_0, checkpointsJson.ckpt_1, checkpointsJson.ckpt_2, checkpointsJson.ckpt_3, checkpointsJson.ckpt_4, checkpointsJson.ckpt_5, checkpointsJson.ckpt_6, checkpointsJson.ckpt_7};
                     
             foreach(string snap in snaps) {
                 string[] coordinate = Regex.Split(snap, @"\s+");  
@@ -118,8 +118,8 @@ public class trackingSystem : MonoBehaviour
             }
         }
         else {
-            foreach(string temporal in ((TextAsset) Resources.Load("Pictures/0_line")).text.Split(new char[] { '\n' })) {
-                string[] coordinate = temporal.Split(new char[] {';'});
+            foreach(string line in ((TextAsset) Resources.Load("Pictures/0_line")).text.Split(new char[] { '\n' })) {
+                string[] coordinate = line.Split(new char[] {';'});
                 if(coordinate.Length >= 2) {
                     int tempX = int.Parse(coordinate[0]) - c_pictureSize/2;
                     int tempZ = c_pictureSize - int.Parse(coordinate[1]) - c_pictureSize/2;
@@ -163,8 +163,8 @@ public class trackingSystem : MonoBehaviour
 
     void SetObstacles(int difficulty, Vector2 boxMin, Vector2 boxMax) {
         GameObject obstacles = new GameObject("obstCreator");
-        ObstacleCreator x = obstacles.AddComponent<ObstacleCreator>();
-        x.SetData(difficulty, boxMin, boxMax);
+        ObstacleCreator creator = obstacles.AddComponent<ObstacleCreator>();
+        creator.SetData(difficulty, boxMin, boxMax);
     }
     void Start() {
         finishPanel.SetActive(false);
@@ -177,7 +177,7 @@ public class trackingSystem : MonoBehaviour
             // The JSON request runs as a coroutine, but SetCheckpoints runs right after, in this
             // same Start.
             WWW www = new WWW(user.jsonURL.ToString());
-            StartCoroutine(WaitUntilResoved(www));
+            StartCoroutine(WaitUntilResolved(www));
         }
 
         SetCheckpoints();
@@ -322,8 +322,8 @@ public class trackingSystem : MonoBehaviour
 
                     // A one-pixel red sprite, rotated flat just above the floor, marks every
                     // visited cell.
-                    Sprite spriteX = Sprite.Create(spriteTex, new Rect(0, 0, 1, 1), new Vector2(0, 0), 1f);
-                    spriteRenderer.sprite = spriteX;
+                    Sprite sprite = Sprite.Create(spriteTex, new Rect(0, 0, 1, 1), new Vector2(0, 0), 1f);
+                    spriteRenderer.sprite = sprite;
                     spriteRenderer.color = Color.red;
 
                     spriteRenderer.transform.Translate(xPos - (c_pictureSize/2), 0.1f, yPos - (c_pictureSize/2));
@@ -383,7 +383,7 @@ public class trackingSystem : MonoBehaviour
         SceneManager.LoadScene(SceneManager.GetActiveScene().buildIndex - 1);
     }
 
-    IEnumerator WaitUntilResoved(WWW request) {
+    IEnumerator WaitUntilResolved(WWW request) {
         // Real time, as Time.time stands still while Start waits here for up to a second.
         float currentTime = Time.realtimeSinceStartup;
 		while(!request.isDone) {
@@ -394,7 +394,7 @@ public class trackingSystem : MonoBehaviour
                 yield return null;
             }
 		}
-        jsonTest = JsonUtility.FromJson<JsonInfo>(request.text);
+        checkpointsJson = JsonUtility.FromJson<JsonInfo>(request.text);
         yield return request;
         request.Dispose();
 	}

@@ -20,7 +20,7 @@ public class user : MonoBehaviour
     protected Dictionary<string, FirebaseUser> userByAuth = new Dictionary<string, FirebaseUser>();
 
     protected Firebase.Storage.StorageReference m_storageReference;
-    protected Firebase.Storage.StorageReference m_storageReference2;
+    protected Firebase.Storage.StorageReference m_jsonReference;
     public static DatabaseReference m_dbReference { get; private set; }
 
     private bool noInternet;
@@ -120,9 +120,9 @@ public class user : MonoBehaviour
             }
         });
 
-        m_storageReference2 = storage.GetReferenceFromUrl("gs://example-project.appspot.example/dataset/" + pic + "/ckpts.json");
+        m_jsonReference = storage.GetReferenceFromUrl("gs://example-project.appspot.example/dataset/" + pic + "/ckpts.json");
         // Only the download URL is fetched here. jsonURL stays unchanged if this request fails.
-        m_storageReference2.GetDownloadUrlAsync().ContinueWith(task =>
+        m_jsonReference.GetDownloadUrlAsync().ContinueWith(task =>
         {
             if (!task.IsFaulted && !task.IsCanceled)
             {
