@@ -12,7 +12,7 @@ public class StraightObstacle : ObstacleBase
     }
 
     public override void Update(float delta) {
-        Vector3 next = realObject.transform.position + new Vector3(direction.x, direction.y, direction.z) * speed * delta;
+        Vector3 next = realObject.transform.position + direction * speed * delta;
         // Once the next step would leave the box the obstacle jumps back to its start, so each one
         // sweeps the same lane over and over.
         if(next.x < BoxMin.x || next.x > BoxMax.x ||

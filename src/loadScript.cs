@@ -12,7 +12,6 @@ public class loadScript : MonoBehaviour
     private bool m_paused;
     public static int Difficulty { get; private set; } = 1;
     public GameObject panel;
-    int diff;
 
     void Start()
     {
@@ -62,7 +61,6 @@ public class loadScript : MonoBehaviour
     }
 
     public void SetDifficulty(int difficulty) {
-        diff = difficulty;
         Difficulty = difficulty;
     }
 }

@@ -46,7 +46,6 @@ public class trackingSystem : MonoBehaviour
 
     Renderer m_renderer;
     Texture2D m_tex;
-    Color m_currentPixel;
     float m_gradientVal;
     float gxVal;
     float gyVal;
@@ -58,7 +57,6 @@ public class trackingSystem : MonoBehaviour
     GameObject checkpointContainer;
     GameObject[] checkpoints;
     int currentCheck;
-    const float distanceFactor = 50f;
     GameObject arrowPointer;
     GameObject player;
 
@@ -118,7 +116,7 @@ public class trackingSystem : MonoBehaviour
             }
         }
         else {
-            foreach(string line in ((TextAsset) Resources.Load("Pictures/0_line")).text.Split(new char[] { '\n' })) {
+            foreach(string line in Resources.Load<TextAsset>("Pictures/0_line").text.Split(new char[] { '\n' })) {
                 string[] coordinate = line.Split(new char[] {';'});
                 if(coordinate.Length >= 2) {
                     int tempX = int.Parse(coordinate[0]) - c_pictureSize/2;
@@ -137,9 +135,7 @@ public class trackingSystem : MonoBehaviour
             Debug.Log("template not found");
         }
         for(int i = 0; i < cpX.Count; i++) {
-            int tX = cpX[i];
-            int tY = cpZ[i];
-            Vector3 pos = new Vector3(tX, 3.5f, tY);
+            Vector3 pos = new Vector3(cpX[i], 3.5f, cpZ[i]);
 
             GameObject current = GameObject.Instantiate(template);
             // The last checkpoint points back to the first, closing the chain into a loop.
@@ -348,9 +344,8 @@ public class trackingSystem : MonoBehaviour
     }
 
     void GetScore() {
-        FirebaseAuth auth = user.auth;
         if(user.auth != null && user.auth.CurrentUser != null) {
-            user.m_dbReference.Child("users").Child(auth.CurrentUser.UserId)
+            user.m_dbReference.Child("users").Child(user.auth.CurrentUser.UserId)
             .Child("current_score").GetValueAsync().ContinueWithOnMainThread(task => {
                 if (task.IsFaulted) {
                     Debug.Log("Error");
