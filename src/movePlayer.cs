@@ -48,7 +48,7 @@ public class movePlayer : MonoBehaviour
         if(SystemInfo.supportsGyroscope) {
             // The z rotation rate in radians per second becomes degrees and is divided by 6; at 1
             // rad/s the cube turns about 9.5 degrees that frame.
-            transform.Rotate(0f, -Input.gyro.rotationRateUnbiased.z * 180 / (3.1415927f) / 6f, 0f);
+            transform.Rotate(0f, -Input.gyro.rotationRateUnbiased.z * 180 / Mathf.PI / 6f, 0f);
             rb.rotation = transform.rotation;
         }
         if(InputCheck()) {
@@ -77,7 +77,7 @@ public class movePlayer : MonoBehaviour
 
         // The cube is kept inside 256, half of the 512 picture size, matching the walls placed by
         // trackingSystem.
-        int arena = 256;
+        int arena = trackingSystem.c_pictureSize / 2;
         if(rb.position.x > arena) {
             rb.position = new Vector3(arena, rb.position.y, rb.position.z);
         }

@@ -28,8 +28,8 @@ public class trackingSystem : MonoBehaviour
     /// Both grids are indexed by picture pixel, with world x and z shifted by half the picture
     /// size.
     /// </summary>
-    float[,] m_gradData = new float[512, 512];
-    bool[,] m_trackedPos = new bool[512, 512];
+    float[,] m_gradData = new float[c_pictureSize, c_pictureSize];
+    bool[,] m_trackedPos = new bool[c_pictureSize, c_pictureSize];
     public Text scoreTextLocal;
     public GameObject scorePanel;
     public Text scoreText;

@@ -98,6 +98,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
+        public const float PI = (float)Math.PI;
+
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
 
         /// <summary>
