@@ -1,4 +1,4 @@
-// The game's jobs, run through the start's scenes and frames on the engine stand-in, with the
+// What the game does, run through the start's scenes and frames on the engine stand-in, with the
 // Firebase stand-in working in a temporary folder.
 using System;
 using System.IO;
